@@ -9,7 +9,6 @@ namespace WELRIFEN.TCP_TP
 	using XDR;
 	using XDR.EVT;
 	using XDR.Translator;
-	using XDR.UNI;
 
 	/// <summary>
 	/// Plain connect request. The body is only the big-endian message ID, and only when it is sent
