@@ -56,6 +56,8 @@ namespace WELRIFEN
 
 		public abstract void SetOnClose(TCPSocketCloseEventHandler callback, object context);
 
+		public abstract void SetOnNetworkError(TCPSocketEventHandler callback, object context);
+
 		public abstract bool Close(int disconnectReason);
 	}
 }

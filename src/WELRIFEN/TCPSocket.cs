@@ -583,6 +583,12 @@ namespace WELRIFEN
 			onClose_ = callback;
 			onCloseContext_ = context;
 		}
+
+		public override void SetOnNetworkError(ITCPSocket.TCPSocketEventHandler callback, object context)
+		{
+			onNetworkError_ = callback;
+			onNetworkErrorContext_ = context;
+		}
 		
 		/// <summary>
 		/// Called from the main loop with each dequeued receive result.

@@ -605,6 +605,12 @@ namespace WELRIFEN
             onCloseContext_ = context;
         }
 
+        public override void SetOnNetworkError(ITCPSocket.TCPSocketEventHandler callback, object context)
+        {
+            onNetworkError_ = callback;
+            onNetworkErrorContext_ = context;
+        }
+
         //
         // Private I/O functions
         //
