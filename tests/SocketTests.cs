@@ -109,6 +109,22 @@ namespace WELRIFEN.Tests
 		[Theory]
 		[InlineData(false)]
 		[InlineData(true)]
+		public void CloseWhileConnectingEndsTheConnect(bool noLock)
+		{
+			TcpListener listener = Listen(IPAddress.Loopback, 0);
+			Caller caller = new Caller(noLock);
+			Assert.True(caller.socket.Connect("127.0.0.1", Port(listener)));
+			caller.socket.Close(5);
+			caller.Pump(() => caller.connectCode != null);
+			Assert.NotEqual(0, caller.connectCode.Value);
+			Assert.False(caller.socket.Send(new byte[1], 0, 1));
+			Assert.Empty(caller.closeReasons);
+			listener.Stop();
+		}
+
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
 		public void LocalhostConnectsAndAPortWithNothingListeningGives2(bool noLock)
 		{
 			TcpListener listener = Listen(IPAddress.Loopback, 0);

@@ -207,9 +207,7 @@ namespace WELRIFEN
                     else if (exception is SocketException)
                     {
                         nextResult.errorCode = (int)ReceiveError.ReceiveError_SocketException;
-                        // Unlike the catch after EndReceive, this branch leaves socketErrorCode at
-                        // 0 even for a SocketException.
-                        nextResult.socketErrorCode = 0;
+                        nextResult.socketErrorCode = ((SocketException)exception).ErrorCode;
                         nextResult.errorMessage = exception.Message;
                     }
                     else
@@ -673,9 +671,9 @@ namespace WELRIFEN
 				catch (Exception e)
 				{
 					this.singletonInstance_.log_.DebugLog_WelrifenTcp("[TCPSocket.OnConnected] " + "failed to get localendpoint. (" + e.ToString() + ")");
-					// This path reports 3 but does not return, so the code below still marks the
-					// socket connected and reports again; callers can get two onConnected_ calls.
+					this.client_.Close();
 					onConnected_(this, onConnectedContext_, 3);
+					return;
 				}
 
 				try
@@ -695,7 +693,9 @@ namespace WELRIFEN
 				catch (Exception e)
 				{
 					this.singletonInstance_.log_.DebugLog_WelrifenTcp("[TCPSocket.OnConnected] " + "failed to get remoteendpoint. (" + e.ToString() + ")");
+					this.client_.Close();
 					onConnected_(this, onConnectedContext_, 3);
+					return;
 				}
 
                 // The state turns Connected before the first receive is posted, so Send and Close
@@ -732,6 +732,7 @@ namespace WELRIFEN
 			else
 			{
 				this.singletonInstance_.log_.DebugLog_WelrifenTcp("[TCPSocket.OnConnected] state(" + this.state_ + "), errorCode(" + errorCode + "), " + "socketError(" + socketError + "), "  + "errorMsg(" + errorMsg + ")");
+				this.client_.Close();
 				onConnected_(this, onConnectedContext_, errorCode);
 			}
 		}
@@ -749,8 +750,8 @@ namespace WELRIFEN
 		}
 
 		/// <summary>
-		/// Always returns true. It is a no-op when already disconnected, so onClose_ fires at most
-		/// once per connection.
+		/// Always returns true. When not connected it only closes the socket, so onClose_ fires at
+		/// most once per connection.
 		/// </summary>
 		public override bool Close(int disconnectReason)
 		{
@@ -759,6 +760,8 @@ namespace WELRIFEN
 			//state で分岐
 			if (IsConnected(this.state_) == false)
 			{
+				// Closing the socket of a connect still pending ends that connect.
+				if (this.client_ != null) this.client_.Close();
 				return true;
 			}
 

@@ -277,7 +277,7 @@ namespace WELRIFEN
                     else if (e is SocketException)                    
                     {
                         rr2.errorCode = (int)ReceiveError.ReceiveError_SocketException;
-                        rr2.socketErrorCode = 0;
+                        rr2.socketErrorCode = ((SocketException)e).ErrorCode;
                         rr2.errorMessage = e.Message;
                     }
                     else
@@ -704,7 +704,9 @@ namespace WELRIFEN
                 catch (Exception e)
                 {
                     singletonInstance_.log_.DebugLog_WelrifenTcp("[TCPSocket.OnConnected] failed to get localendpoint. (" + e.ToString() + ")");
+                    client_.Close();
                     onConnected_(this, onConnectedContext_, (int)ConnectError.ConnectError_Exception);
+                    return;
                 }
 
                 try
@@ -722,7 +724,9 @@ namespace WELRIFEN
                 catch (Exception e)
                 {
                     singletonInstance_.log_.DebugLog_WelrifenTcp("[TCPSocket.OnConnected] failed to get remoteendpoint. (" + e.ToString() + ")");
+                    client_.Close();
                     onConnected_(this, onConnectedContext_, (int)ConnectError.ConnectError_Exception);
+                    return;
                 }
 
                 // State becomes Connected before the first BeginReceive so a completion that
@@ -760,6 +764,7 @@ namespace WELRIFEN
             else
             {
                 singletonInstance_.log_.DebugLog_WelrifenTcp("[TCPSocket.OnConnected] state(" + state_ + "), errorCode(" + errorCode + "), socketError(" + socketError + "), errorMsg(" + errorMsg + ")");
+                client_.Close();
                 onConnected_(this, onConnectedContext_, errorCode);
             }
         }
@@ -775,8 +780,7 @@ namespace WELRIFEN
 
         /// <summary>
         /// Always unregisters the receive queue, even when already disconnected, so later results
-        /// are not drained. Repeated calls return true without closing twice or calling onClose_
-        /// again.
+        /// are not drained. Repeated calls return true without calling onClose_ again.
         /// </summary>
         public override bool Close(int disconnectReason)
         {
@@ -785,8 +789,12 @@ namespace WELRIFEN
             /* Remove queue */
             singletonInstance_.dradavioClient_.recvQueueCollection_.Remove(receiveResultQueue_);
 
-            // If we're not connected, then stop. Our work here is done.
-            if (!IsConnected(state_)) return true;
+            // If we're not connected, close the socket of a connect still pending, then stop.
+            if (!IsConnected(state_))
+            {
+                if (client_ != null) client_.Close();
+                return true;
+            }
             // State is set before Shutdown and the callback so a nested Close from an onClose_
             // handler or pending receive result returns early.
             state_ = SocketState.Disconnected;
