@@ -17,7 +17,7 @@ namespace Common
 		/// <summary>
 		/// The bytes sent: count bytes of bytes from offset.
 		/// </summary>
-		public void DebugLog_WelrifenTcp_Pakcket(byte[] bytes, uint offset, uint count)
+		public void DebugLog_WelrifenTcp_Packet(byte[] bytes, uint offset, uint count)
 		{
 			Console.Error.WriteLine("[send " + count + "] " + BitConverter.ToString(bytes, (int)offset, (int)count));
 		}

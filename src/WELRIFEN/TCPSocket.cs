@@ -512,7 +512,7 @@ namespace WELRIFEN
 			{
 				int bytes = this.client_.Send(byteArray, (int)offset, (int)length, SocketFlags.None);
 				this.singletonInstance_.log_.DebugLog_WelrifenTcp("[TCPSocket.Send(" + bytes + "[" + length + "])] state(" + this.state_ + "), " + this.strLocalEndPoint_ + "<->" + this.strRemoteEndPoint_);
-				this.singletonInstance_.log_.DebugLog_WelrifenTcp_Pakcket(byteArray, offset, (uint)bytes);
+				this.singletonInstance_.log_.DebugLog_WelrifenTcp_Packet(byteArray, offset, (uint)bytes);
 				// length is uint and bytes is int, so the comparison is done as long; a short send
 				// returns false without closing.
 				return bytes == length;
@@ -800,7 +800,7 @@ namespace WELRIFEN
 		/// <summary>
 		/// Goes through the same onNetworkError_ handler as OnNetworkError.
 		/// </summary>
-		private void OnSecuityError()
+		private void OnSecurityError()
 		{
 			this.singletonInstance_.log_.DebugLog_WelrifenTcp("[TCPSocket.Shutdown] state(" + this.state_ + "), OnSecurityError");
 			if (onNetworkError_ != null)

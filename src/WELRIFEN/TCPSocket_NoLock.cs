@@ -524,7 +524,7 @@ namespace WELRIFEN
             {
                 int bytes = client_.Send(byteArray, (int)offset, (int)length, SocketFlags.None);
                 singletonInstance_.log_.DebugLog_WelrifenTcp("[TCPSocket.Send(" + bytes + "[" + length + "])] state(" + state_ + "), " + strLocalEndPoint_ + "<->" + strRemoteEndPoint_);
-                singletonInstance_.log_.DebugLog_WelrifenTcp_Pakcket(byteArray, offset, (uint)bytes);
+                singletonInstance_.log_.DebugLog_WelrifenTcp_Packet(byteArray, offset, (uint)bytes);
 
                 // A short send yields false but leaves the connection open; the remaining bytes
                 // are not retried.
@@ -833,7 +833,7 @@ namespace WELRIFEN
             }
         }
 
-        private void OnSecuityError()
+        private void OnSecurityError()
         {
             singletonInstance_.log_.DebugLog_WelrifenTcp("[TCPSocket.Shutdown] state(" + state_ + "), OnSecurityError");
 
