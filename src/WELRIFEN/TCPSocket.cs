@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 
 using DRADAVIO.Client;
+using XDR.EVT;
 
 namespace WELRIFEN
 {
@@ -88,7 +89,7 @@ namespace WELRIFEN
             // コールバック達に送るリザルトキュー
             ReceiveResultQueue.ReceiveResult receiveResult = new ReceiveResultQueue.ReceiveResult();
             receiveResult.tcpSocket = context.tcpSocket_;
-            receiveResult.errorCode = 0;
+            receiveResult.errorCode = (int)ReceiveError.ReceiveError_Ok;
             receiveResult.socketErrorCode = 0;
             receiveResult.errorMessage = string.Empty;
             receiveResult.bytes = 0;
@@ -250,7 +251,7 @@ namespace WELRIFEN
                 // Connected is also true; otherwise error code 1 is reported.
                 if (!context.s_.Connected)
                 {
-                    connectResult.errorCode = 1;
+                    connectResult.errorCode = (int)ConnectError.ConnectError_NormalClose;
                     connectResult.socketErrorCode = 0;
                     connectResult.errorMessage = string.Empty;
                     connectResult.stackTrace = string.Empty;
@@ -265,14 +266,14 @@ namespace WELRIFEN
             }
             catch (SocketException socketException)
             {
-                connectResult.errorCode = 2;
+                connectResult.errorCode = (int)ConnectError.ConnectError_SocketException;
                 connectResult.socketErrorCode = socketException.ErrorCode;
                 connectResult.errorMessage = string.Empty;
                 connectResult.stackTrace = socketException.StackTrace;
             }
             catch (Exception otherException)
             {
-                connectResult.errorCode = 3;
+                connectResult.errorCode = (int)ConnectError.ConnectError_Exception;
                 connectResult.socketErrorCode = 0;
                 connectResult.errorMessage = otherException.Message;
                 connectResult.stackTrace = otherException.StackTrace;
@@ -383,7 +384,7 @@ namespace WELRIFEN
             catch (Exception exception)
             {
                 connectResult.socket_ = null;
-                connectResult.errorCode = 3;
+                connectResult.errorCode = (int)GetHostEntryError.GetHostEntryError_Exception;
                 connectResult.socketErrorCode = 0;
                 connectResult.errorMessage = exception.Message;
                 connectResult.stackTrace = exception.StackTrace;
@@ -403,7 +404,7 @@ namespace WELRIFEN
             if ((errorCode != (int)ITCPSocket.ErrorCode.TCPSocketErrCode_Success) || s == null)
             {
                 singletonInstance_.log_.DebugLog_WelrifenTcp(errorMsg + " " + stackTrace);
-                onConnected_(this, onConnectedContext_, 3);
+                onConnected_(this, onConnectedContext_, (int)ConnectError.ConnectError_Exception);
                 return;
             }
 
@@ -450,7 +451,7 @@ namespace WELRIFEN
             }
             // Reached both when no usable address was found and when InternalConnect failed to
             // start.
-            onConnected_(this, onConnectedContext_, 3);
+            onConnected_(this, onConnectedContext_, (int)ConnectError.ConnectError_Exception);
         }
 
 		/// <summary>
@@ -521,14 +522,14 @@ namespace WELRIFEN
 			{
 				this.singletonInstance_.log_.DebugLog_WelrifenTcp("[Send TCPSocket() : SocketError(" + se.ErrorCode  + ")] state(" + this.state_ + "), " + se.Message);
 				this.singletonInstance_.log_.DebugLog_WelrifenTcp(se.StackTrace);
-				Close(1130250);
+				Close((int)CloseEvent.CLOSE_REASON_NETWORK_ERROR);
 				return false;
 			}
 			catch (Exception e)
 			{
 				this.singletonInstance_.log_.DebugLog_WelrifenTcp("[Send TCPSocket()] state(" + this.state_ + "), " + e.Message);
 				this.singletonInstance_.log_.DebugLog_WelrifenTcp(e.StackTrace);
-				Close(1130250);
+				Close((int)CloseEvent.CLOSE_REASON_NETWORK_ERROR);
 				return false;
 			}
 		}
@@ -625,11 +626,11 @@ namespace WELRIFEN
 					int closeReason = 0;
 					if (errorCode == (int)ReceiveError.ReceiveError_ObjectDisposedException)
 					{
-						closeReason = 1130252;
+						closeReason = (int)CloseEvent.CLOSE_REASON_RECEIVE_SOCKET_DISPOSED;
 					}
 					else
 					{
-						closeReason = -1;
+						closeReason = WELRIFENCommon.CLOSE_REASON_DEFAULT;
 					}
 					Close(closeReason);
 				}
@@ -672,7 +673,7 @@ namespace WELRIFEN
 				{
 					this.singletonInstance_.log_.DebugLog_WelrifenTcp("[TCPSocket.OnConnected] " + "failed to get localendpoint. (" + e.ToString() + ")");
 					this.client_.Close();
-					onConnected_(this, onConnectedContext_, 3);
+					onConnected_(this, onConnectedContext_, (int)ConnectError.ConnectError_Exception);
 					return;
 				}
 
@@ -694,7 +695,7 @@ namespace WELRIFEN
 				{
 					this.singletonInstance_.log_.DebugLog_WelrifenTcp("[TCPSocket.OnConnected] " + "failed to get remoteendpoint. (" + e.ToString() + ")");
 					this.client_.Close();
-					onConnected_(this, onConnectedContext_, 3);
+					onConnected_(this, onConnectedContext_, (int)ConnectError.ConnectError_Exception);
 					return;
 				}
 
@@ -721,7 +722,7 @@ namespace WELRIFEN
                 catch (Exception exception)
                 {
                     this.singletonInstance_.log_.DebugLog_WelrifenTcp("[TCPSocket.OnConnected] state(" + this.state_ + "), ReceivePendingFailed (" + exception.Message + ") : " + this.strLocalEndPoint_ + "<->" + this.strRemoteEndPoint_);
-                    ret = 4;
+                    ret = (int)ConnectError.ConnectError_StartReceivePendingFailed;
                 }
                 
                 if (onConnected_ != null)
