@@ -47,7 +47,6 @@ namespace WELRIFEN
 		int remotePort_;
 
         internal TCPSocket(Common.SingletonManager singletonInstance)
-            : base()
         {
             this.singletonInstance_ = singletonInstance;
         }
@@ -115,7 +114,7 @@ namespace WELRIFEN
                     receiveResult.errorCode = (int)ReceiveError.ReceiveError_InvalidReceiveBytes;
                 }
             }
-            catch (System.Net.Sockets.SocketException socketException)
+            catch (SocketException socketException)
             {
                 receiveResult.errorCode = (int)ReceiveError.ReceiveError_SocketException;
                 receiveResult.socketErrorCode = socketException.ErrorCode;
@@ -290,7 +289,7 @@ namespace WELRIFEN
         /// </summary>
         private bool InternalConnect(IPAddress remoteIpAddr, int port)
         {
-            if (remoteIpAddr.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6)
+            if (remoteIpAddr.AddressFamily == AddressFamily.InterNetworkV6)
             {
                 this.singletonInstance_.log_.DebugLog_WelrifenTcp("Socket AddressFamily is v6");
             }
@@ -415,7 +414,7 @@ namespace WELRIFEN
             // the others.
             foreach (IPAddress ip in entry.AddressList)
             {
-                if (ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6)
+                if (ip.AddressFamily == AddressFamily.InterNetworkV6)
                 {
                     singletonInstance_.log_.DebugLog_WelrifenTcp("domainv6 : " + entry.HostName + " -> " + ip.ToString());
                     remoteIpAddr = ip;
@@ -427,7 +426,7 @@ namespace WELRIFEN
             {
                 foreach (IPAddress ip in entry.AddressList)
                 {
-                    if (ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
+                    if (ip.AddressFamily == AddressFamily.InterNetwork)
                     {
                         singletonInstance_.log_.DebugLog_WelrifenTcp("domainv4 : " + entry.HostName + " -> " + ip.ToString());
                         remoteIpAddr = ip;
@@ -464,14 +463,14 @@ namespace WELRIFEN
 			bool isDomain = false;
 			try
 			{
-				remoteIpAddr = System.Net.IPAddress.Parse( ip );
+				remoteIpAddr = IPAddress.Parse( ip );
 			}
-			catch (System.FormatException e)
+			catch (FormatException e)
 			{
 				this.singletonInstance_.log_.DebugLog_WelrifenTcp("[Connect TCPSocket()] maybe domain : " + ip + " " + e.ToString());
 				isDomain = true;
 			}
-			catch (System.Exception e)
+			catch (Exception e)
 			{
 				this.singletonInstance_.log_.DebugLog_WelrifenTcp("[Connect TCPSocket()] exception : " + ip + " " + e.ToString());
 				return false;

@@ -528,7 +528,7 @@ namespace WELRIFEN
 
                 // A short send yields false but leaves the connection open; the remaining bytes
                 // are not retried.
-                result = ((uint)bytes == length);
+                result = (bytes == length);
             }
             catch (SocketException e)
             {
